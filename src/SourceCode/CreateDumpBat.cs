@@ -15,6 +15,12 @@ namespace CreateDumpBat
             string outfile = args[1];
 
             Program p = new Program();
+            if (args.Length == 3)
+            {
+                p.Statistics(infile, outfile);
+                infile = outfile;
+                outfile = args[2];
+            }
             p.CreateBat(infile, outfile);
         }
 
@@ -144,25 +150,22 @@ namespace CreateDumpBat
 
                 }
                 strline = reader.ReadLine();
-                if (strline == null)
-                {
-                    removelist.Add(addlist);
-                    removelist_index.Add(addlist_index);
-                    for (int j = 0; j < addlist.Count; j++)
-                    {
-                        writer.Write(addlist[j] + addlist_index[j] + ",");
-                    }
-                    writer.WriteLine();
-                }
             }
+            removelist.Add(addlist);
+            removelist_index.Add(addlist_index);
+            for (int j = 0; j < addlist.Count; j++)
+            {
+                writer.Write(addlist[j] + addlist_index[j] + ",");
+            }
+            writer.WriteLine();
             for (int j = 0; j < removelist_PS.Count; j++)
             {
-                writer.Write("SQ_PS" + removelist_PS[j] + ",");
+                writer.Write("SQS_PS" + removelist_PS[j] + ",");
             }
             writer.WriteLine();
             for (int j = 0; j < removelist_ACC_PS.Count; j++)
             {
-                writer.Write("SQ_ACC_PS" + removelist_ACC_PS[j] + ",");
+                writer.Write("SQS_ACC" + removelist_ACC_PS[j] + ",,");
             }
             writer.WriteLine();
             for (int j = 0; j < sqc_list.Count; j++)
