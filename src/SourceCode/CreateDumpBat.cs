@@ -236,7 +236,6 @@ namespace CreateDumpBat
                             i++;
                         }
                     }
-                    #region MyRegion
 
                     for (int j = 0; j < 6; j++)
                     {
@@ -248,7 +247,6 @@ namespace CreateDumpBat
                         {
                             str = command + " " + Reg_iwr + id_list[j] + " " + Reg_wr + id_list[j] + " " + cmd2 + tmpctr.Replace("intepret", shader_type[j]);
                         }
-                        #endregion
 
                         writer.WriteLine(str);
                         writer.WriteLine(counter_path + idx + ".log.gz");
