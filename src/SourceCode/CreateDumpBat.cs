@@ -237,7 +237,7 @@ namespace CreateDumpBat
                         }
                     }
 
-                    for (int j = 0; j < 6; j++)
+                    for (int j = 0; j < id_list.Length; j++)
                     {
                         if (acc_enable)
                         {
