@@ -35,15 +35,13 @@ namespace CreateDumpBat
         public StreamReader OpenFile(string inputfile)
         {
             FileStream stream = new FileStream(inputfile, FileMode.Open);
-            var reader = new StreamReader(stream);
-            return reader;
+            return new StreamReader(stream);
         }
 
         public StreamWriter CreateFile(string output)
         {
             FileStream stream = new FileStream(output, FileMode.Create);
-            var writer = new StreamWriter(stream);
-            return writer;
+            return new StreamWriter(stream);
         }
 
         public void Statistics(string inputfile, string outfile)
